@@ -1,7 +1,7 @@
 using System;
 using System.Linq.Expressions;
 
-namespace SmartTweezers_BT_Util
+namespace SmartTweezers_BT_Util.Data
 {
     /// <summary>
     /// One comma-separated field of a measurement line, split into an optional one-letter mode, a

@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Windows;
 using System.Management;
 using Microsoft.Win32;
+using SmartTweezers_BT_Util.Manager;
 
 namespace SmartTweezers_BT_Util
 {

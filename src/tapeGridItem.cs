@@ -1,6 +1,6 @@
 using System;
 
-namespace SmartTweezers_BT_Util
+namespace SmartTweezers_BT_Util.Data
 {
     /// <summary>
     /// One row of logged readings for the display grid. Readings are kept as preformatted strings,

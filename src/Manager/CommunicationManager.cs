@@ -14,7 +14,6 @@ namespace SmartTweezers_BT_Util.Manager
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Controls;
-    using System.Windows.TextFormatting;
     using Windows.Devices.Bluetooth;
     using Windows.Devices.Bluetooth.GenericAttributeProfile;
     using Windows.Devices.Enumeration;
@@ -539,9 +538,8 @@ namespace SmartTweezers_BT_Util.Manager
                         }
                     }
 
-                    // gattService keeps its value from earlier calls if the service is not found
-                    // this time. If the service is missing, the method still returns true without
-                    // marking the device connected.
+                    // If the service is missing, the method still returns true without marking the
+                    // device connected.
                     if (gattService != null)
                     {
                         var characteristicsResult = await gattService.GetCharacteristicsAsync();
