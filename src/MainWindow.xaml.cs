@@ -152,10 +152,17 @@ namespace SmartTweezers_BT_Util
         /// <summary>
         /// Sends presets that were queued while no device was connected. They are sent only when
         /// the Set Device tab is visible, and the list is cleared only after they have been sent,
-        /// so a hidden tab keeps them queued for the next connection.
+        /// so a hidden tab keeps them queued for the next connection. The serial port worker
+        /// raises this on its own thread, so the work is passed to the window's dispatcher.
         /// </summary>
         private void Comm_OnConnected()
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(new Action(Comm_OnConnected));
+                return;
+            }
+
             if (presets.Count > 0)
             {
                 if ((comm.BlDeviceConnected || comm.IsConnected) && tbSetDevice.Visibility == Visibility.Visible)
@@ -793,10 +800,10 @@ namespace SmartTweezers_BT_Util
 
         private async void btnToPair_Click(object sender, RoutedEventArgs e)
         {
-            if (cbxPorts.SelectedItem == null) return;
+            if (cbxPortsMulti.SelectedItem == null) return;
 
-            ((ItemCombobox)cbxPorts.SelectedItem).IsConnected = true;
-            ItemCombobox _selected = (ItemCombobox)cbxPorts.SelectedItem;
+            ((ItemCombobox)cbxPortsMulti.SelectedItem).IsConnected = true;
+            ItemCombobox _selected = (ItemCombobox)cbxPortsMulti.SelectedItem;
 
             if (_selected.IsBluethoot)
             {
@@ -806,10 +813,10 @@ namespace SmartTweezers_BT_Util
 
         private async void btn_ClickToUnPair_Click(object sender, RoutedEventArgs e)
         {
-            if (cbxPorts.SelectedItem == null) return;
+            if (cbxPortsMulti.SelectedItem == null) return;
 
-            ((ItemCombobox)cbxPorts.SelectedItem).IsConnected = true;
-            ItemCombobox _selected = (ItemCombobox)cbxPorts.SelectedItem;
+            ((ItemCombobox)cbxPortsMulti.SelectedItem).IsConnected = true;
+            ItemCombobox _selected = (ItemCombobox)cbxPortsMulti.SelectedItem;
 
             if (_selected.IsBluethoot)
             {

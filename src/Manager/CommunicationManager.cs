@@ -434,7 +434,8 @@ namespace SmartTweezers_BT_Util.Manager
                     // the port if it has closed, and with this connect-wait loop it acts as an
                     // auto-reconnect.
                     wh.Set();
-                    openPortThread = new Thread(new ParameterizedThreadStart(OpenPortWorker));
+                    // A background thread, so that the program ends when its window closes.
+                    openPortThread = new Thread(new ParameterizedThreadStart(OpenPortWorker)) { IsBackground = true };
                     openPortThread.Start(this);
                 }
                 else
@@ -562,7 +563,6 @@ namespace SmartTweezers_BT_Util.Manager
                                         SetStatus(StatusType.Connected);
                                         SetShortStatus("Smart Tweezers connected.");
                                         LogMessage(MessageType.Normal, "Device opened at " + DateTime.Now.ToString());
-                                        OnConnected?.Invoke();
                                         BlDeviceConnected = true;
                                         _uimanager.PortsComboMulti.IsEnabled = false;
 
@@ -588,6 +588,9 @@ namespace SmartTweezers_BT_Util.Manager
                                 }
                             }
                         }
+
+                        // Raised once the link is complete, so queued presets can be written.
+                        if (BlDeviceConnected && write != null) OnConnected?.Invoke();
                     }
                     
                 }
@@ -730,8 +733,8 @@ namespace SmartTweezers_BT_Util.Manager
         {
             CommunicationManager manager = (CommunicationManager)param;
 
-            // The loop never exits; the thread ends only through Abort in Dispose. manager is
-            // always the same instance that started the thread.
+            // The loop never exits; the thread is a background one and ends with the program.
+            // manager is always the same instance that started the thread.
             while (true)
             {
                 Thread.Sleep(500);
