@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
-    public enum CommonFileDialogResult { None, Ok, Cancel }
+    public enum CommonFileDialogResult { Ok, Cancel }
 
     /// <summary>
     /// A named list of extensions such as ".xml" or "txt;csv".
