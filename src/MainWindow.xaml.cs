@@ -320,11 +320,9 @@ namespace SmartTweezers_BT_Util
             // it.
             gridTape.Columns[0].Visibility = settings.AddTimestamp ? Visibility.Visible : Visibility.Collapsed;
 
-            // Drop-all is only switched on here and never off, so loading a profile without
-            // drop-all leaves an earlier drop-all active in UIManager.
-            if (settings.R_DropAll) uimanager.SetDropAll(UIManager.AlertType.Resistance, true);
-            if (settings.C_DropAll) uimanager.SetDropAll(UIManager.AlertType.Capacitance, true);
-            if (settings.L_DropAll) uimanager.SetDropAll(UIManager.AlertType.Inductance, true);
+            uimanager.SetDropAll(UIManager.AlertType.Resistance, checkBoxRDrop.IsChecked.GetValueOrDefault());
+            uimanager.SetDropAll(UIManager.AlertType.Capacitance, checkBoxCDrop.IsChecked.GetValueOrDefault());
+            uimanager.SetDropAll(UIManager.AlertType.Inductance, checkBoxLDrop.IsChecked.GetValueOrDefault());
 
             // An empty output folder falls back to a folder under Documents. Failure to create it
             // is ignored, and the label still shows the path, so recording can fail later in
@@ -376,6 +374,14 @@ namespace SmartTweezers_BT_Util
             {
                 tbTraceExchange.Visibility = Visibility.Visible;
             }
+
+            // The alerts are rebuilt last, because events raised while the rows were set may
+            // have run on partly set rows, and a load that changes no value raises none.
+            UpdateAlertFromUI(UIManager.AlertType.Resistance);
+            UpdateAlertFromUI(UIManager.AlertType.Capacitance);
+            UpdateAlertFromUI(UIManager.AlertType.Capacitance_Sec);
+            UpdateAlertFromUI(UIManager.AlertType.Inductance);
+            UpdateAlertFromUI(UIManager.AlertType.Inductance_Sec);
         }
         #endregion
 
@@ -767,6 +773,8 @@ namespace SmartTweezers_BT_Util
                 // without a device.
                 csvmanger.Finish();
                 lblRecordStatus.Text = "";
+                btnRecord.Tag = "STOPPED";
+                btnRecord.ToolTip = "Record (Ctrl + R)";
                 (btnRecord.Content as Image).Source = (BitmapImage)FindResource("RecordStart");
                 (btnPause.Content as Image).Source = (BitmapImage)FindResource("Pause");
                 btnPause.Visibility = Visibility.Collapsed;
@@ -826,18 +834,9 @@ namespace SmartTweezers_BT_Util
         #endregion
 
         #region Window events
-        /// <summary>
-        /// UI values are applied first. The alerts are then rebuilt explicitly, because events
-        /// raised while loading may have run on partly set rows.
-        /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             UpdateUiFromSettings(Settings.Default);
-            UpdateAlertFromUI(UIManager.AlertType.Resistance);
-            UpdateAlertFromUI(UIManager.AlertType.Capacitance);
-            UpdateAlertFromUI(UIManager.AlertType.Capacitance_Sec);
-            UpdateAlertFromUI(UIManager.AlertType.Inductance);
-            UpdateAlertFromUI(UIManager.AlertType.Inductance_Sec);
         }
 
         /// <summary>
@@ -992,6 +991,7 @@ namespace SmartTweezers_BT_Util
                     btnPause.ToolTip = "Pause (Ctrl + P)";
                 }
 
+                btnPause.Tag = "PAUSE";
                 (btnPause.Content as Image).Source = (BitmapImage)FindResource("Pause");
             }
         }

@@ -43,6 +43,10 @@ namespace SmartTweezers_BT_Util.Manager
 
             watcher = DeviceInformation.CreateWatcher(BluetoothLESelector, null, DeviceInformationKind.AssociationEndpoint);
             watcher.Added += Watcher_Added;
+            // Without Updated and Removed handlers the watcher reports no device that appears
+            // after its first pass; the list is filled from Added alone.
+            watcher.Updated += Watcher_UpdatedOrRemoved;
+            watcher.Removed += Watcher_UpdatedOrRemoved;
             watcher.Start();
 
             return Task.CompletedTask;
@@ -59,11 +63,17 @@ namespace SmartTweezers_BT_Util.Manager
             });
         }
 
+        private void Watcher_UpdatedOrRemoved(DeviceWatcher sender, DeviceInformationUpdate args)
+        {
+        }
+
         public void Stop()
         {
             if (watcher == null) return;
 
             watcher.Added -= Watcher_Added;
+            watcher.Updated -= Watcher_UpdatedOrRemoved;
+            watcher.Removed -= Watcher_UpdatedOrRemoved;
             if (watcher.Status == DeviceWatcherStatus.Started || watcher.Status == DeviceWatcherStatus.EnumerationCompleted)
             {
                 watcher.Stop();

@@ -491,6 +491,7 @@ namespace SmartTweezers_BT_Util.Manager
                 Debug.WriteLine($"Failed to open bluetooth, attempt: {attempt}");
                 await Task.Delay(3000);
             }
+            ClosePort(true);
             MessageBox.Show("Could not establish a connection with the paired device.\nEnsure the device is nearby, turned on, and not connected to another source.");
             return false;
         }
@@ -539,8 +540,6 @@ namespace SmartTweezers_BT_Util.Manager
                         }
                     }
 
-                    // If the service is missing, the method still returns true without marking the
-                    // device connected.
                     if (gattService != null)
                     {
                         var characteristicsResult = await gattService.GetCharacteristicsAsync();
@@ -599,7 +598,7 @@ namespace SmartTweezers_BT_Util.Manager
                     return false;
                 }
 
-                return true;
+                return BlDeviceConnected;
             }
             catch (Exception ex)
             {
