@@ -145,6 +145,7 @@ namespace SmartTweezers_BT_Util
                 // The worker loops forever, so aborting it is the only way it ends.
                 openPortThread.Abort();
             }
+            comPort.Dispose();
         }
         #endregion 
         // ---------------------------------------------------------------------------------------------
@@ -177,7 +178,7 @@ namespace SmartTweezers_BT_Util
                         //convert back to hex and display
                         _uimanager.LogMessage(MessageType.Outgoing, ByteToHex(_dataBuffer2));
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex)
                     {
                         //display error message
                         _uimanager.LogMessage(MessageType.Error, ex.Message);
@@ -198,7 +199,8 @@ namespace SmartTweezers_BT_Util
         }
         /// <summary>
         /// Spaces are removed first, so "0A 1F" becomes {0x0A, 0x1F}. Non-hex digits throw
-        /// FormatException, which WriteData catches and logs.
+        /// FormatException and an odd count of digits ArgumentOutOfRangeException, which WriteData
+        /// catches and logs.
         /// </summary>
         private byte[] HexToByte(string msg)
         {
@@ -241,7 +243,7 @@ namespace SmartTweezers_BT_Util
             {
                 // Only FTDI USB serial devices are listed. The COM name is taken from the device's
                 // friendly name, for example "USB Serial Port (COM7)" gives "COM7".
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%USB Serial Port%' and Manufacturer like '%FTDI%'");
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%USB Serial Port%' and Manufacturer like '%FTDI%'");
                 
                 // With a debugger attached, two fixed port names are offered in addition to those
                 // found.
@@ -251,9 +253,11 @@ namespace SmartTweezers_BT_Util
                     portNames.Add("COM11");
                 }
 
-                foreach (ManagementObject queryObj in searcher.Get())
+                using ManagementObjectCollection found = searcher.Get();
+                foreach (ManagementObject queryObj in found)
                 {
                     string name = queryObj["Name"].ToString();
+                    queryObj.Dispose();
                     Regex regex = new Regex(@"COM\d+", RegexOptions.IgnoreCase);
                     Match match = regex.Match(name);
                     if (match.Success)
@@ -356,7 +360,7 @@ namespace SmartTweezers_BT_Util
                             OnConnected();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     obj.SetStatus(CommunicationManager.StatusType.Searching);
                     obj.SetShortStatus("Waiting for Smart Tweezers to reconnect.");
@@ -448,8 +452,7 @@ namespace SmartTweezers_BT_Util
         /// <summary>
         /// Expects at least seven comma-separated fields, in the order primary, secondary,
         /// frequency, signal, mode, tolerance, null mode. Fewer fields throw
-        /// IndexOutOfRangeException. Inside comPort_DataReceived the empty catch swallows this, so
-        /// such a line is dropped without being logged.
+        /// IndexOutOfRangeException. comPort_DataReceived logs this and drops the line.
         /// </summary>
         private ReceivedData parseReceived(string msg)
         {
@@ -485,8 +488,9 @@ namespace SmartTweezers_BT_Util
         {
             if (!comPort.IsOpen)
                 return;
-            // Data arriving while no worker is alive, as after ClosePort, is ignored.
-            if (!openPortThread.IsAlive)
+            // Data arriving while no worker is alive, as after ClosePort or before OpenPort, is
+            // ignored.
+            if (openPortThread == null || !openPortThread.IsAlive)
                 return;
             if (comPort.BytesToRead == 0)
                 return;
@@ -505,9 +509,9 @@ namespace SmartTweezers_BT_Util
                         // parse the message and check if is it a complete message
 
                         int pos = msg.IndexOf(';');
-                        // Only the first ';' in a chunk completes a line. Everything after it is
+                        // Each ';' in a chunk completes a line. Everything after the last one is
                         // kept in bufferMeasure as the start of the next line.
-                        if (pos != -1)
+                        while (pos != -1)
                         { // there is at least one message in this buffer
                             string msgToLog = bufferMeasure + msg.Substring(0, pos+1);
 
@@ -519,22 +523,24 @@ namespace SmartTweezers_BT_Util
                             {
                                 msgToLog = msgToLog.Substring(startPos);
                                 LogMessage(MessageType.Incoming, msgToLog); // log only valid message
-                                ProcessReceived(parseReceived(msgToLog));
+                                try
+                                {
+                                    ProcessReceived(parseReceived(msgToLog));
+                                }
+                                catch (Exception ex)
+                                {
+                                    // a malformed line is logged and skipped
+                                    LogMessage(MessageType.Error, ex.Message);
+                                }
                             }
-                            if (msg.Length > pos + 1)
-                            {
-                                bufferMeasure = msg.Substring(pos + 1);
-                            }
-                            else
-                            {
-                                bufferMeasure = string.Empty;
-                            }
+                            // the rest of the chunk is framed in turn
+                            msg = msg.Substring(pos + 1);
+                            bufferMeasure = string.Empty;
+                            pos = msg.IndexOf(';');
                             SetShortStatus("Receiving Data from Smart Tweezers");
                         }
-                        else
-                        { // the buffer contains pieces of commands
-                            bufferMeasure += msg;
-                        }
+                        // the buffer contains pieces of commands
+                        bufferMeasure += msg;
                         break;
                     case TransmissionType.Hex:
 
@@ -552,8 +558,9 @@ namespace SmartTweezers_BT_Util
                         break;
                 } // switch
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogMessage(MessageType.Error, ex.Message);
             }
 
         }

@@ -41,14 +41,14 @@ namespace SmartTweezers_BT_Util.Data
                 text_parameter = val;
                 return;
             }
-            // if this is purely number
+            // if this is purely number; a minus sign belongs to the value, as in "D-0.012"
             string val_num = "";
             for (int i = 0; i < val.Length; i++)
             {
-                if (char.IsDigit(val[i]) || val[i] == '.') val_num += val[i];
+                if (char.IsDigit(val[i]) || val[i] == '.' || val[i] == '-') val_num += val[i];
             }
-            // Digits and dots only, such as "100.0", means the field is a bare value with no mode
-            // or unit.
+            // Digits, dots and a sign only, such as "100.0" or "-2.5", means the field is a bare
+            // value with no mode or unit.
             if (val_num.Length > 0 && val_num.Length == val.Length)
             {
                 measured_value = val_num;
@@ -94,6 +94,8 @@ namespace SmartTweezers_BT_Util.Data
                     unit = remain2;
                 }
             }
+            // With no multiplier or unit letters, as in "R470", the mode still sets the unit.
+            else convert_suffix();
         }
         /// <summary>
         /// Case matters here, so 'm' and 'M' are distinct multipliers; any other letter is treated
@@ -144,9 +146,9 @@ namespace SmartTweezers_BT_Util.Data
         }
 
         /// <summary>
-        /// Runs after every multiplier or unit assignment and relies on the mode already being set,
-        /// which parseInit does first. Mode L forces unit "H" and modes R, Z and E force "Ω",
-        /// whatever unit the field carried. With an empty mode the unit stays as received.
+        /// Runs after every multiplier or unit assignment, or for a field with neither, and relies
+        /// on the mode already being set, which parseInit does first. Mode L forces unit "H" and
+        /// modes R, Z and E force "Ω", whatever unit the field carried. With an empty mode the unit stays as received.
         /// </summary>
         private void convert_suffix()
         {

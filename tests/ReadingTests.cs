@@ -40,5 +40,14 @@ namespace SmartTweezers_BT_Util.Tests
             var item = new ReceivedDataItem(field);
             Assert.Equal((mode, multiplier, unit), (item.mode, item.multiplier, item.unit));
         }
+
+        [Theory]
+        [InlineData("D-0.012", "D", "-0.012")]
+        [InlineData("-2.5", "", "-2.5")]
+        public void SignedValueKeepsItsSign(string field, string mode, string value)
+        {
+            var item = new ReceivedDataItem(field);
+            Assert.Equal((mode, value, "", ""), (item.mode, item.measured_value, item.multiplier, item.unit));
+        }
     }
 }

@@ -62,7 +62,7 @@ namespace SmartTweezers_BT_Util.Tests
             csv.AddMeasurment(ReadingTests.Parse("R3,,,,,,"), false);
 
             Assert.False(csv.IsRecording);
-            Assert.Equal(new[] { ",R,2" + new string(',', 18) }, File.ReadAllLines(file));
+            Assert.Equal(new[] { ",R,2,R" + new string(',', 17) }, File.ReadAllLines(file));
         }
 
         [Fact]

@@ -159,6 +159,7 @@ namespace SmartTweezers_BT_Util.Manager
 
         public void Dispose()
         {
+            ClosePort(true);
             // Thread.Abort stops the reconnect loop that would otherwise run forever.
             if (openPortThread != null) openPortThread.Abort();
 
@@ -171,9 +172,8 @@ namespace SmartTweezers_BT_Util.Manager
             switch (CurrentTransmissionType)
             {
                 case TransmissionType.Text:
-                    // Text mode opens the port on demand. Hex mode does not, so a Hex write on a
-                    // closed port throws InvalidOperationException, which the FormatException
-                    // catch does not handle.
+                    // Text mode opens the port on demand. Hex mode does not: a Hex write on a
+                    // closed port is logged as an error by the catch below.
                     if (!(comPort.IsOpen)) comPort.Open();// Open port if port is closed
                     byte[] data1 = Encoding.UTF8.GetBytes(msg);
                     comPort.Write(data1, 0, data1.Length);
@@ -193,7 +193,7 @@ namespace SmartTweezers_BT_Util.Manager
                         // Show the hex digits on on the terminal window
                         LogMessage(MessageType.Outgoing, ByteToHex(data));
                     }
-                    catch (FormatException ex)
+                    catch (Exception ex)
                     {
                         //Display error and log it
                         LogMessage(MessageType.Error, ex.Message);
@@ -266,8 +266,8 @@ namespace SmartTweezers_BT_Util.Manager
         /// <summary>
         /// Spaces are stripped and each pair of characters becomes one byte, for example "B4 CA"
         /// gives {0xB4, 0xCA}. With an odd count of digits, the last Substring(i, 2) throws
-        /// ArgumentOutOfRangeException, not FormatException, and non-hex characters throw
-        /// FormatException.
+        /// ArgumentOutOfRangeException, and non-hex characters throw FormatException; WriteData
+        /// logs either.
         /// </summary>
         private byte[] HexToByte(string msg)
         {
@@ -325,11 +325,13 @@ namespace SmartTweezers_BT_Util.Manager
 
                 // Only FTDI USB serial adapters are listed. The COM number is pulled out of the
                 // device's display name, for example "USB Serial Port (COM7)" gives "COM7".
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%USB Serial Port%' and Manufacturer like '%FTDI%'");
+                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%USB Serial Port%' and Manufacturer like '%FTDI%'");
+                using var found = searcher.Get();
 
-                foreach (var queryObj in searcher.Get())
+                foreach (var queryObj in found)
                 {
                     string port_name = queryObj["Name"].ToString();
+                    queryObj.Dispose();
                     Regex r = new Regex(@"COM\d+", RegexOptions.IgnoreCase);
                     Match m = r.Match(port_name);
 
@@ -415,6 +417,9 @@ namespace SmartTweezers_BT_Util.Manager
                 if (_portName.Length < 4)
                     return false;
 
+                // Reset first, so the worker waits at WaitOne instead of opening the port while it
+                // is set up.
+                wh.Reset();
                 if (comPort.IsOpen) comPort.Close();
                 // Each Parse throws FormatException or ArgumentException if
                 // SetDefaultCOMParameters or the UI left the field empty or invalid. The catch
@@ -475,10 +480,9 @@ namespace SmartTweezers_BT_Util.Manager
         {
             int maxAttempts = 5;
 
-            // The loop starts at 1 and runs while attempt is below maxAttempts, so it makes four
-            // attempts with a 3 second pause after each failure, about 12 seconds in total before
-            // the failure message appears.
-            for (int attempt = 1; attempt < maxAttempts; attempt++)
+            // The loop makes maxAttempts attempts with a 3 second pause after each failure, about 15
+            // seconds in total before the failure message appears.
+            for (int attempt = 1; attempt <= maxAttempts; attempt++)
             {
                 Debug.WriteLine("Trying to open bluetooth:");
 
@@ -814,8 +818,8 @@ namespace SmartTweezers_BT_Util.Manager
         ReceivedData ParseReceived(string msg)
         {
             // This expects at least seven comma-separated fields. With fewer, indexing throws
-            // IndexOutOfRangeException. On the serial path that exception is swallowed by the
-            // empty catch; on the Bluetooth path it escapes the async void handler.
+            // IndexOutOfRangeException, which both receive paths log before going on with the
+            // next reading.
             string[] sValues = msg.Trim().Split(',');
             ReceivedData rData = new ReceivedData();
 
@@ -853,9 +857,8 @@ namespace SmartTweezers_BT_Util.Manager
                 return;
             }
             // Incoming bytes are ignored unless the worker thread that opens the port is still
-            // running. This check needs openPortThread to be non-null, which is only true after
-            // OpenPort has started it.
-            if (!openPortThread.IsAlive)
+            // running; before OpenPort has started it there is none.
+            if (openPortThread == null || !openPortThread.IsAlive)
             {
                 return;
             }
@@ -877,12 +880,10 @@ namespace SmartTweezers_BT_Util.Manager
                         string str = System.Text.Encoding.ASCII.GetString(data, 0, readBytes).Trim('\r', '\n');
 
                         int firstIndex = str.IndexOf(';');
-                        if(firstIndex != -1)
+                        // Each ';' completes one reading, the first of them joined to the buffered
+                        // tail, so a chunk holding two complete readings yields both.
+                        while (firstIndex != -1)
                         {
-                            // Only the text up to and including the first ';' in this chunk is
-                            // joined to the buffered tail; anything after that first terminator
-                            // goes back into bufferMeasure, so a chunk holding two complete
-                            // readings yields only the first one now.
                             var str2 = bufferMeasure + str.Substring(0, firstIndex+1);
                             // The reading is cut at the first 'C', 'R', 'L', 'Z' or 'E', so any
                             // leading bytes before that letter are dropped. With no such letter,
@@ -896,27 +897,29 @@ namespace SmartTweezers_BT_Util.Manager
 
                                 Debug.WriteLine(str2);
                                 LogMessage(MessageType.Incoming, str2);
-                                ProcessReceived(ParseReceived(str2));
+                                try
+                                {
+                                    ProcessReceived(ParseReceived(str2));
+                                }
+                                catch (Exception ex)
+                                {
+                                    // A malformed reading is logged and skipped; the framing
+                                    // goes on with the next one.
+                                    LogMessage(MessageType.Error, ex.Message);
+                                }
                             }
 
-                            // The remainder after the first ';' becomes the new buffer. Example:
-                            // buffer "R1.2" plus chunk "3,4;C5" gives the reading "R1.23,4;" and
-                            // leaves "C5" buffered.
-                            if (str.Length > firstIndex + 1)
-                            {
-                                bufferMeasure = str.Substring(firstIndex+1);
-                            }
-                            else
-                            {
-                                bufferMeasure = string.Empty;
-                            }
+                            // The remainder after this ';' is framed in turn, and what follows the
+                            // last one becomes the new buffer. Example: buffer "R1.2" plus chunk
+                            // "3,4;C5,6;C7" gives the readings "R1.23,4;" and "C5,6;" and leaves
+                            // "C7" buffered.
+                            str = str.Substring(firstIndex + 1);
+                            bufferMeasure = string.Empty;
+                            firstIndex = str.IndexOf(';');
 
                             SetShortStatus("Receiving Data from Smart Tweezers");
                         }
-                        else
-                        {
-                            bufferMeasure += str;
-                        }
+                        bufferMeasure += str;
 
                         break;
                     case TransmissionType.Hex:
@@ -938,8 +941,9 @@ namespace SmartTweezers_BT_Util.Manager
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogMessage(MessageType.Error, ex.Message);
             }
             
         }
@@ -971,7 +975,7 @@ namespace SmartTweezers_BT_Util.Manager
         private void ProcessTextData(string receivedData)
         {
             int firstIndex = receivedData.IndexOf(';');
-            if (firstIndex != -1)
+            while (firstIndex != -1)
             {
                 // This is the same framing as the serial text path. Here CR/LF are trimmed from
                 // the joined reading rather than from the raw chunk.
@@ -984,26 +988,28 @@ namespace SmartTweezers_BT_Util.Manager
 
                     Debug.WriteLine(result);
                     LogMessage(MessageType.Incoming, result);
-                    ProcessReceived(ParseReceived(result));
+                    // Caught here, so a malformed reading cannot escape the async void handler
+                    // and end the program.
+                    try
+                    {
+                        ProcessReceived(ParseReceived(result));
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage(MessageType.Error, ex.Message);
+                    }
                 }
 
-                // This keeps any text after the first terminator for the next notification, so one
-                // reading can span several BLE notifications.
-                if (receivedData.Length > firstIndex + 1)
-                {
-                    bufferMeasure = receivedData.Substring(firstIndex + 1);
-                }
-                else
-                {
-                    bufferMeasure = string.Empty;
-                }
+                // The text after this terminator is framed in turn, and any text after the last
+                // one is kept for the next notification, so one reading can span several BLE
+                // notifications.
+                receivedData = receivedData.Substring(firstIndex + 1);
+                bufferMeasure = string.Empty;
+                firstIndex = receivedData.IndexOf(';');
 
                 SetShortStatus("Receiving Data from Smart Tweezers");
             }
-            else
-            {
-                bufferMeasure += receivedData;
-            }
+            bufferMeasure += receivedData;
         }
 
         private void ProcessHexData(byte[] data)
