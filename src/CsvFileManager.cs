@@ -25,7 +25,7 @@ namespace SmartTweezers_BT_Util
 
         /// <summary>
         /// Throws if a recording is already running. Returns false and leaves Filename empty when
-        /// the file cannot be created.
+        /// the file or its header row cannot be written.
         /// </summary>
         public bool Create(string outputFolder, string prefix)
         {
@@ -55,11 +55,10 @@ namespace SmartTweezers_BT_Util
             }
             catch
             {
+                // A failed header row fails the create too.
+                IsRecording = false;
                 Filename = string.Empty;
-                if (writer != null)
-                {
-                    writer.Close();
-                }
+                this.Dispose();
             }
             return IsRecording;
         }
@@ -161,6 +160,7 @@ namespace SmartTweezers_BT_Util
                 record.Add(string.Empty);
                 record.Add(string.Empty);
                 record.Add(string.Empty);
+                record.Add(string.Empty);
             }
             else
             {
@@ -206,7 +206,8 @@ namespace SmartTweezers_BT_Util
 
         /// <summary>
         /// Can be called more than once, because writer is nulled even if Flush or Close throws.
-        /// Buffered data is flushed before closing.
+        /// Buffered data is flushed before closing; rows that could not be written, as on a full
+        /// disk, are dropped, and the file is still released.
         /// </summary>
         public void Dispose()
         {
@@ -221,6 +222,10 @@ namespace SmartTweezers_BT_Util
                     writer.Close();
                     writer.Dispose();
                 }
+            }
+            catch (IOException)
+            {
+                try { writer.Close(); } catch (IOException) { }
             }
             finally
             {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -452,9 +453,11 @@ namespace SmartTweezers_BT_Util
             // its earlier value.
             if (valueText != null && multiplierText != null && toleranceText != null)
             {
-                if (!decimal.TryParse(valueText, out desiredValue)) return;
-                if (!decimal.TryParse(multiplierText, out multiplierValue)) return;
-                if (!decimal.TryParse(toleranceText, out tolerancePercent)) return;
+                // The text box takes dotted numbers and the tags are dotted too, whatever the
+                // culture.
+                if (!decimal.TryParse(valueText, NumberStyles.Number, CultureInfo.InvariantCulture, out desiredValue)) return;
+                if (!decimal.TryParse(multiplierText, NumberStyles.Number, CultureInfo.InvariantCulture, out multiplierValue)) return;
+                if (!decimal.TryParse(toleranceText, NumberStyles.Number, CultureInfo.InvariantCulture, out tolerancePercent)) return;
 
                 // Gives a label such as "R4.7kΩ+/-5%", which becomes "R4.7kR+/-5%". μ is replaced
                 // by u and Ω by R so the label stays ASCII.
@@ -1020,6 +1023,7 @@ namespace SmartTweezers_BT_Util
 
                 comboBoxTolerR.SelectedIndex = 0;
                 checkBoxRDrop.IsChecked = false;
+                uimanager.SetDropAll(UIManager.AlertType.Resistance, false);
                 checkBoxRAlert.IsChecked = true;
                 expanderR.IsExpanded = true;
                 UpdateAlertFromUI(UIManager.AlertType.Resistance);
@@ -1060,6 +1064,7 @@ namespace SmartTweezers_BT_Util
                 }
 
                 checkBoxCDrop.IsChecked = false;
+                uimanager.SetDropAll(UIManager.AlertType.Capacitance, false);
                 checkBoxCAlert.IsChecked = true;
                 checkBoxCAlert_Sec.IsChecked = true;
                 expanderC.IsExpanded = true;
@@ -1095,6 +1100,7 @@ namespace SmartTweezers_BT_Util
                 }
 
                 checkBoxLDrop.IsChecked = false;
+                uimanager.SetDropAll(UIManager.AlertType.Inductance, false);
                 checkBoxLAlert.IsChecked = true;
                 checkBoxLAlert_Sec.IsChecked = true;
                 expanderL.IsExpanded = true;
@@ -1108,8 +1114,8 @@ namespace SmartTweezers_BT_Util
 
         #region Profiles
         /// <summary>
-        /// The live UI is written into Settings.Default before it is serialized. Errors are
-        /// swallowed, so a failed save shows nothing.
+        /// The live UI is written into Settings.Default before it is serialized. A failed save is
+        /// shown in a message.
         /// </summary>
         private void SaveAsCommand_Executed(object sender, ExecutedRoutedEventArgs e)
         {
@@ -1129,8 +1135,9 @@ namespace SmartTweezers_BT_Util
                     UpdateSettingsFromUi();
                     cfgmanager.SaveAs(fileName, Settings.Default);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("The profile could not be saved: " + ex.Message);
                 }
             }
         }
@@ -1179,8 +1186,9 @@ namespace SmartTweezers_BT_Util
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("The profile could not be read: " + ex.Message);
                 }
             }
         }
@@ -1222,8 +1230,9 @@ namespace SmartTweezers_BT_Util
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("The profile could not be read: " + ex.Message);
                 }
             }
         }

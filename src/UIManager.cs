@@ -1,6 +1,7 @@
 using System.Windows.Markup;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -183,7 +184,7 @@ namespace SmartTweezers_BT_Util
             // and recorded.
             try
             {
-                decimal measured = Decimal.Parse(data.primary.measured_value);
+                decimal measured = Decimal.Parse(data.primary.measured_value, CultureInfo.InvariantCulture);
                 decimal multiplier = STMultiplierToDecimal(data.primary.multiplier);
                 decimal convertedMeasured = measured * multiplier;
                 var primaryOK = true;
@@ -206,7 +207,7 @@ namespace SmartTweezers_BT_Util
                             if (alert.Value == 0)
                                 primaryTolerance = "99.99";
                             else
-                                primaryTolerance = Math.Min(99.99M, Math.Round(Decimal.Abs(convertedMeasured-alert.Value)/alert.Value*100.0M,1)).ToString();
+                                primaryTolerance = Math.Min(99.99M, Math.Round(Decimal.Abs(convertedMeasured-alert.Value)/alert.Value*100.0M,1)).ToString(CultureInfo.InvariantCulture);
 
                             // The limits are inclusive: a reading exactly on MinValue or MaxValue
                             // passes.
@@ -231,7 +232,7 @@ namespace SmartTweezers_BT_Util
                         {
                             // Check secondary
                             alert_secondary = true;
-                            decimal measuredSecondary = decimal.Parse(data.secondary.measured_value);
+                            decimal measuredSecondary = decimal.Parse(data.secondary.measured_value, CultureInfo.InvariantCulture);
                             // This reuses the primary variables. Any alert checked after this one
                             // in the loop compares against the secondary value, not the primary.
                             multiplier = STMultiplierToDecimal(data.secondary.multiplier);
@@ -240,7 +241,7 @@ namespace SmartTweezers_BT_Util
                             if (alert.Value == 0)
                                 secondaryTolerance = "99.99";
                             else
-                                secondaryTolerance = Math.Min(99.99M, Math.Round(Decimal.Abs(convertedMeasured-alert.Value)/alert.Value*100.0M,1)).ToString();
+                                secondaryTolerance = Math.Min(99.99M, Math.Round(Decimal.Abs(convertedMeasured-alert.Value)/alert.Value*100.0M,1)).ToString(CultureInfo.InvariantCulture);
 
                             if (convertedMeasured < alert.MinValue || convertedMeasured > alert.MaxValue)
                             {

@@ -43,7 +43,7 @@ namespace SmartTweezers_BT_Util.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(3, lines.Length);
             Assert.StartsWith("Timestamp,Primary Mode,Primary Value,Primary Unit,", lines[0]);
-            Assert.Equal("2024-01-05 09:30:12,R,4.7,kR,Q,12.5,,1,kHz,0.6,S,N,,,,,,,,,", lines[1]);
+            Assert.Equal("2024-01-05 09:30:12,R,4.7,kR,Q,12.5,,1,kHz,0.6,S,N,,,,,,,,,,", lines[1]);
             Assert.Equal(",C,4.7,uF,R,3.2,kR,100,Hz,1.0,P,N,2.5,PASS,4.7,uF,5,12.5,FAIL,3,kR,10", lines[2]);
         }
 
@@ -62,7 +62,7 @@ namespace SmartTweezers_BT_Util.Tests
             csv.AddMeasurment(ReadingTests.Parse("R3,,,,,,"), false);
 
             Assert.False(csv.IsRecording);
-            Assert.Equal(new[] { ",R,2,R" + new string(',', 17) }, File.ReadAllLines(file));
+            Assert.Equal(new[] { ",R,2,R" + new string(',', 18) }, File.ReadAllLines(file));
         }
 
         [Fact]
@@ -70,6 +70,17 @@ namespace SmartTweezers_BT_Util.Tests
         {
             csv.Create(folder, "a");
             Assert.Throws<InvalidOperationException>(() => csv.Create(folder, "b"));
+        }
+
+        [Fact]
+        public void HeaderThatCannotBeWrittenFailsTheCreate()
+        {
+            // The names of this second and the next two lead to a device that is always full.
+            for (int s = 0; s < 3; s++)
+                File.CreateSymbolicLink(Path.Combine(folder, $"full_{DateTime.Now.AddSeconds(s):yyyyMMdd_HHmmss}.csv"), "/dev/full");
+
+            Assert.False(csv.Create(folder, "full"));
+            Assert.False(csv.IsRecording);
         }
 
         [Fact]

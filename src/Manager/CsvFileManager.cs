@@ -80,10 +80,11 @@ namespace SmartTweezers_BT_Util.Manager
             }
             catch
             {
-                // On failure the filename is cleared so callers never see a path for a file that
-                // was not created.
+                // If the file cannot be created or its header row written, the manager is not
+                // recording, and the filename is cleared so callers never see a path for it.
+                IsRecording = false;
                 Filename = string.Empty;
-                this.writer?.Close();
+                Dispose();
             }
 
             return IsRecording;
@@ -182,9 +183,10 @@ namespace SmartTweezers_BT_Util.Manager
                 items.Add(data.AlertTolerance);
             }
 
-            // The secondary block has five columns, but the empty branch adds only four cells.
+            // The secondary block has five columns, so the empty branch adds five cells.
             if (!data.MarkSec.HasValue)
             {
+                items.Add(string.Empty);
                 items.Add(string.Empty);
                 items.Add(string.Empty);
                 items.Add(string.Empty);
@@ -267,7 +269,8 @@ namespace SmartTweezers_BT_Util.Manager
 
         /// <summary>
         /// The stream is set to null even if Flush or Close throws, so a later Dispose does
-        /// nothing.
+        /// nothing. Rows that could not be written, as on a full disk, are dropped: Close would
+        /// fail on them again, yet it still releases the file.
         /// </summary>
         public void Dispose()
         {
@@ -281,6 +284,10 @@ namespace SmartTweezers_BT_Util.Manager
                     writer.Close();
                     writer.Dispose();
                 }
+            }
+            catch (IOException)
+            {
+                try { writer.Close(); } catch (IOException) { }
             }
             finally
             {

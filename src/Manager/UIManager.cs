@@ -3,6 +3,7 @@ using SmartTweezers_BT_Util.Data;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -250,10 +251,11 @@ namespace SmartTweezers_BT_Util.Manager
             string toleranceCalc_Sec = "";
             try
             {
-                // Parsing uses the current culture. If parsing fails, or anything else in this
-                // block throws, the catch below skips the rest of the check. The reading is then
-                // shown with whatever colour and marks had been set by that point.
-                decimal value = decimal.Parse(data.primary.measured_value);
+                // The meter sends dotted values, so they are parsed in the invariant culture. If
+                // parsing fails, or anything else in this block throws, the catch below skips the
+                // rest of the check. The reading is then shown with whatever colour and marks had
+                // been set by that point.
+                decimal value = decimal.Parse(data.primary.measured_value, CultureInfo.InvariantCulture);
                 decimal multiplier = STMultiplierToDecimal(data.primary.multiplier);
                 // Scales to base units so the value can be compared with Alert.Value. For example,
                 // "4.7" with "k" gives 4700.
@@ -272,7 +274,7 @@ namespace SmartTweezers_BT_Util.Manager
                         {
                             hasAlert = true;
                             if (alert.Value == 0) toleranceCalc = "99.99";
-                            else toleranceCalc = Math.Min(99.99m, Math.Round(Math.Abs(convertedValue - alert.Value) / alert.Value * 100, 1)).ToString();
+                            else toleranceCalc = Math.Min(99.99m, Math.Round(Math.Abs(convertedValue - alert.Value) / alert.Value * 100, 1)).ToString(CultureInfo.InvariantCulture);
                             if (convertedValue < alert.MinValue || convertedValue > alert.MaxValue)
                             {
                                 value1IsInTheRange = false;
@@ -295,11 +297,11 @@ namespace SmartTweezers_BT_Util.Manager
                             // These overwrite the primary value, multiplier and convertedValue.
                             // Any primary-alert check later in this loop would compare the
                             // secondary value.
-                            value = decimal.Parse(data.secondary.measured_value);
+                            value = decimal.Parse(data.secondary.measured_value, CultureInfo.InvariantCulture);
                             multiplier = STMultiplierToDecimal(data.secondary.multiplier);
                             convertedValue = value * multiplier;
                             if (alert.Value == 0) toleranceCalc_Sec = "99.99";
-                            else toleranceCalc_Sec = Math.Min(99.99m, Math.Round(Math.Abs(convertedValue - alert.Value) / alert.Value * 100, 1)).ToString();
+                            else toleranceCalc_Sec = Math.Min(99.99m, Math.Round(Math.Abs(convertedValue - alert.Value) / alert.Value * 100, 1)).ToString(CultureInfo.InvariantCulture);
                             if (convertedValue < alert.MinValue || convertedValue > alert.MaxValue)
                             {
                                 value2IsInTheRange = false;
