@@ -55,9 +55,9 @@ namespace SmartTweezers_BT_Util.Manager
 
             // These namespaces are declared but never attached to any element, so the saved file
             // has no namespace.
-            var ns = (XNamespace)"http://www.schemas.example/v1";
-            var xsi = (XNamespace)"http://www.w3.org/2001/XMLSchema-instance";
-            var ns_location = (XNamespace)"http://www.schemas.example/v1/ST_settings.xsd";
+            XNamespace ns = "http://www.schemas.example/v1";
+            XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
+            XNamespace ns_location = "http://www.schemas.example/v1/ST_settings.xsd";
 
             var xDoc = new XDocument(
                 new XElement("ST_Settings")

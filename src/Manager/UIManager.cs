@@ -56,9 +56,9 @@ namespace SmartTweezers_BT_Util.Manager
         /// Alpha 26 of 255 gives roughly 10% opacity, so the tint colours the label without hiding
         /// its text.
         /// </summary>
-        Brush NormalBackgroundBrush = new SolidColorBrush(Color.FromArgb((byte)26, 0, 0, 0));
-        Brush InToleranceBackgroundBrush = new SolidColorBrush(Color.FromArgb((byte)26, 0, 255, 0));
-        Brush OutToleranceBackgroundBrush = new SolidColorBrush(Color.FromArgb((byte)26, 255, 0, 0));
+        Brush NormalBackgroundBrush = new SolidColorBrush(Color.FromArgb(26, 0, 0, 0));
+        Brush InToleranceBackgroundBrush = new SolidColorBrush(Color.FromArgb(26, 0, 255, 0));
+        Brush OutToleranceBackgroundBrush = new SolidColorBrush(Color.FromArgb(26, 255, 0, 0));
 
         public enum AlertType
         {
@@ -744,14 +744,14 @@ namespace SmartTweezers_BT_Util.Manager
             value = value.Trim();
             switch (value)
             {
-                case "p": return (decimal)0.000000000001;
-                case "n": return (decimal)0.000000001;
+                case "p": return 0.000000000001m;
+                case "n": return 0.000000001m;
                 // Both the ASCII letter and the Greek mu (U+03BC) map to micro, because either can
                 // appear as the prefix.
-                case "u": case /* 03BC , not u! */ "μ": return (decimal)0.000001;
-                case "m": return (decimal)0.001;
-                case "k": return (decimal)1000;
-                case "M": return (decimal)1000000;
+                case "u": case /* 03BC , not u! */ "μ": return 0.000001m;
+                case "m": return 0.001m;
+                case "k": return 1000m;
+                case "M": return 1000000m;
             }
             return 1;
         }
@@ -761,12 +761,12 @@ namespace SmartTweezers_BT_Util.Manager
         /// </summary>
         private string DecimalToMultiplierText(decimal value)
         {
-            if (value == (decimal)0.000000000001) return "p";
-            else if (value == (decimal)0.000000001) return "n";
-            else if (value == (decimal)0.000001) return "u";
-            else if (value == (decimal)0.001) return "m";
-            else if (value == (decimal)1000) return "k";
-            else if (value == (decimal)1000000) return "M";
+            if (value == 0.000000000001m) return "p";
+            else if (value == 0.000000001m) return "n";
+            else if (value == 0.000001m) return "u";
+            else if (value == 0.001m) return "m";
+            else if (value == 1000m) return "k";
+            else if (value == 1000000m) return "M";
             return " ";
         }
     }
