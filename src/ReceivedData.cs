@@ -158,13 +158,11 @@ namespace SmartTweezers_BT_Util.Data
             }
             else if (_mode == "R" || _mode == "Z" || _mode == "E")
             {
-                char ohm = 'Ω';
-                _unit = ohm.ToString();
+                _unit = "Ω";
             }
             if (_multiplier == "u")
             {
-                char mu = 'μ';
-                _multiplier = mu.ToString();
+                _multiplier = "μ";
             }
         }
         

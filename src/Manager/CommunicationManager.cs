@@ -1014,8 +1014,6 @@ namespace SmartTweezers_BT_Util.Manager
 
         private void ProcessHexData(byte[] data)
         {
-            int readBytes = data.Length;
-
             LogMessage(MessageType.Incoming, ByteToHex(data));
         }
 

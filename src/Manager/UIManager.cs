@@ -402,10 +402,9 @@ namespace SmartTweezers_BT_Util.Manager
             _modeWindow.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                 delegate ()
                     {
-                        var s = data.mode.text_parameter == "S" ? "mode_ser":"mode_par";
+                        var resourceKey = data.mode.text_parameter == "S" ? "mode_ser":"mode_par";
                         // FindResource throws if the window has no resource with this key.
-                        var img = (BitmapImage)_mainWindow.FindResource(s);
-                        (_modeWindow.Content as System.Windows.Controls.Image).Source = img;
+                        (_modeWindow.Content as System.Windows.Controls.Image).Source = (BitmapImage)_mainWindow.FindResource(resourceKey);
                         _modeWindow.Background = selectedBrush;
                     }));
             // The calculated deviation is used only when the meter sent no tolerance of its own
@@ -497,7 +496,6 @@ namespace SmartTweezers_BT_Util.Manager
         {
             try
             {
-                string s = this.ToString();
                 var dialog1 = new CommonOpenFileDialog();
                 dialog1.Title = "Open a folder for measurement output";
                 dialog1.IsFolderPicker = true;
@@ -674,8 +672,7 @@ namespace SmartTweezers_BT_Util.Manager
                             btnConnect.IsEnabled = true;
                             btnRefreshPorts.IsEnabled = true;
                             btnRecord.Visibility = Visibility.Hidden;
-                            var img = (BitmapImage)_mainWindow.FindResource("bt_bw");
-                            _statusImage.Source = img;
+                            _statusImage.Source = (BitmapImage)_mainWindow.FindResource("bt_bw");
                         }));
                     break;
                 case CommunicationManager.StatusType.Connected:
@@ -687,8 +684,7 @@ namespace SmartTweezers_BT_Util.Manager
                             btnConnect.IsEnabled = true;
                             btnRefreshPorts.IsEnabled = false;
                             btnRecord.Visibility = Visibility.Visible;
-                            var img = (BitmapImage)_mainWindow.FindResource("bt_blue");
-                            _statusImage.Source = img;
+                            _statusImage.Source = (BitmapImage)_mainWindow.FindResource("bt_blue");
                         }));
                     break;
                 case CommunicationManager.StatusType.Searching:
@@ -702,13 +698,11 @@ namespace SmartTweezers_BT_Util.Manager
                             btnRecord.Visibility = Visibility.Hidden;
                             if (connectTryCount % 2 == 1)
                             {
-                                var img = (BitmapImage)_mainWindow.FindResource("bt_blue");
-                                _statusImage.Source = img;
+                                _statusImage.Source = (BitmapImage)_mainWindow.FindResource("bt_blue");
                             }
                             else
                             {
-                                var img = (BitmapImage)_mainWindow.FindResource("bt_bw");
-                                _statusImage.Source = img;
+                                _statusImage.Source = (BitmapImage)_mainWindow.FindResource("bt_bw");
                             }
                         }));
                     break;
