@@ -549,7 +549,7 @@ namespace SmartTweezers_BT_Util
 
                 if (result == CommonFileDialogResult.Ok)
                 {
-                    String csvDLLPath = ofd.FileName;
+                    String folderName = ofd.FileName;
 
                 }
 
