@@ -434,10 +434,10 @@ namespace SmartTweezers_BT_Util.Manager
                 // the existing thread picks up the new settings on its next pass.
                 if (openPortThread == null || !openPortThread.IsAlive)
                 {
-                    // wh is a static ManualResetEvent that is only ever set, never reset here, so
-                    // after the first OpenPort the worker polls every 500 ms. Each pass reopens
-                    // the port if it has closed, and with this connect-wait loop it acts as an
-                    // auto-reconnect.
+                    // wh is a static ManualResetEvent that stays set until ClosePort or the next
+                    // OpenPort resets it, so meanwhile the worker polls every 500 ms. Each pass
+                    // reopens the port if it has closed, and with this connect-wait loop it acts
+                    // as an auto-reconnect.
                     wh.Set();
                     // A background thread, so that the program ends when its window closes.
                     openPortThread = new Thread(new ParameterizedThreadStart(OpenPortWorker)) { IsBackground = true };
